@@ -105,10 +105,10 @@ namespace WidgetListCreator
             foreach (System.IO.FileInfo fi in files)
             {
                 // Only file names are passed, so Add joins them back to the Widget folder path.
-                list.Add(di.ToString(), fi.ToString());
+                list.Add(di.ToString(), fi.Name);
                 if (!silence)
                 {
-                    Console.WriteLine("Added " + fi.ToString());
+                    Console.WriteLine("Added " + fi.Name);
                 }
             }
 
