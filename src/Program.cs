@@ -65,9 +65,8 @@ namespace WidgetListCreator
                     }
                 }
             }
-            // Non-short-circuit OR: the banner prints unless silent and also showing help, so "-s"
-            // alone still prints it for create and fixip.
-            if (!silence | task != Task.help)
+            // Non-short-circuit OR: the banner prints unless silent, and always with help.
+            if (!silence | task == Task.help)
             {
                 Console.WriteLine("WidgetList creator v0.9 (c) Melredex");
                 Console.WriteLine();
