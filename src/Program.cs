@@ -23,8 +23,8 @@ namespace WidgetListCreator
         static bool silence = false;
         static string path = ".";
         /// <summary>
-        /// Null until "-ip" supplies a value; Main then fills it from this host's first DNS
-        /// address.
+        /// Null until "-ip" supplies a value; Main then fills it from this host's DNS addresses
+        /// (GetMyIP).
         /// </summary>
         static string ip = null;
         /// <summary>
@@ -126,13 +126,15 @@ namespace WidgetListCreator
         }
 
         /// <summary>
-        /// Takes the first address DNS returns, which can be IPv6 or loopback depending on host
-        /// setup.
+        /// Takes the first address DNS returns that is neither loopback nor IPv6 link-local (else
+        /// the first one), in brackets when it is IPv6, as a URL's host needs.
         /// </summary>
         private static string GetMyIP()
         {
             string hostName = System.Net.Dns.GetHostName();
-            return System.Net.Dns.GetHostEntry(hostName).AddressList[0].ToString();
+            System.Net.IPAddress[] addresses = System.Net.Dns.GetHostEntry(hostName).AddressList;
+            System.Net.IPAddress address = addresses.FirstOrDefault(a => !System.Net.IPAddress.IsLoopback(a) && !a.IsIPv6LinkLocal) ?? addresses[0];
+            return address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? "[" + address + "]" : address.ToString();
         }
 
         private static void Help()
