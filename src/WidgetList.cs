@@ -43,7 +43,7 @@ namespace WidgetListCreator
         {
             // The id is the name up to the first '.' or '_', so "clock_v2.zip" gives "clock"; a
             // name with neither throws.
-            string id = fileName.Substring(0,(fileName as string).IndexOfAny(new char[]{'.','_'}));
+            string id = fileName.Substring(0,fileName.IndexOfAny(new char[]{'.','_'}));
             FileStream fs  = File.OpenRead(path + "\\" + fileName);
             using (var zip = new ZipFile(fs))
             {
@@ -70,7 +70,7 @@ namespace WidgetListCreator
             var elements=xDoc.Descendants("download");
             foreach(var download in elements)
             {
-                string[] url=(download.Value as string).Split(new char[] { '/' });
+                string[] url=download.Value.Split(new char[] { '/' });
                 url[2] = ip;
                 download.Value = String.Join("/",url);
             }
