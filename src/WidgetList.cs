@@ -60,15 +60,13 @@ namespace WidgetListCreator
                 );
                 zip.Close();
 
-                XElement wq = xDoc.Element("rsp").Element("list");
-                wq.Add(widget);
+                xDoc.Element("rsp").Element("list").Add(widget);
             }
         }
 
         internal void UpdateIP()
         {
-            var elements=xDoc.Descendants("download");
-            foreach(var download in elements)
+            foreach(var download in xDoc.Descendants("download"))
             {
                 string[] url=download.Value.Split(new char[] { '/' });
                 url[2] = ip;
